@@ -4,6 +4,7 @@ using BepInEx.Logging;
 using Fermenting.Utils;
 using HarmonyLib;
 using ServerSync;
+using SkillManager;
 using System.IO;
 using System.Reflection;
 using UnityEngine;

@@ -90,5 +90,6 @@ namespace ServerSync
         /// Entries are editable unless this is set to true.
         /// </summary>
         [UsedImplicitly] public bool? ReadOnly = false;
+        [UsedImplicitly] public bool? ShowRangeAsPercent;
     }
 }
