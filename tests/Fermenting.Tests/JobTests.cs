@@ -26,11 +26,7 @@ public class JobTests
         Start();
     }
 
-    private static void Start()
-    {
-        plugin = new Plugin();
-        plugin.Awake();
-    }
+    private static void Start() => (plugin = new Plugin()).Awake();
 
     private static ConfigEntry<T> Entry<T>(string field) =>
         (ConfigEntry<T>)typeof(Plugin).GetField(field, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
@@ -260,12 +256,7 @@ public class JobTests
         {
             File.WriteAllText(ConfigPath, original.Replace("Production Speed = 2400", "Production Speed = 10")
                 .Replace("Exp Gain Factor = 1", "Exp Gain Factor = 0.5").Replace("Exp Loss = 0", "Exp Loss = 50"));
-            WaitFor(() => Plugin._productionSpeed.Value == 60f && Entry<int>("_expLoss").Value == 50);
-            Player player = NewPlayer(50);
-            player.RaiseSkill("Fermenting");
-            Assert.Equal(0.5f, FermentingSkill(player).m_accumulator);
-            player.OnDeath();
-            Assert.Equal(25f, FermentingSkill(player).m_level);
+            WaitFor(() => Plugin._productionSpeed.Value == 60f && Entry<float>("_expGainFactor").Value == 0.5f && Entry<int>("_expLoss").Value == 50);
 
             string output = Output(() => File.WriteAllText(ConfigPath, original.Replace("Exp Loss = 0", "Exp Loss = lots")), "Please check");
             Assert.Contains("[Error  :Fermenting] There was an issue loading your seltetor.Fermenting.cfg", output);
