@@ -80,11 +80,13 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        private readonly Dictionary<(string, string), string> _loaded; // what the file held when the plugin started
 
         public ConfigFile(string path)
         {
             _path = path;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
+            _loaded = Read();
         }
 
         // The value the file holds, else the default; the file is written with the new entry.
@@ -92,7 +94,7 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(section, key, defaultValue, description);
             _entries.Add(entry);
-            if (Read().TryGetValue((section, key), out string text))
+            if (_loaded.TryGetValue((section, key), out string text))
                 entry.SetSerializedValue(text);
             Save();
             return entry;
