@@ -268,8 +268,9 @@ public class Fermenter : MonoBehaviour
         return true;
     }
 
+    // The game's item check: the first item that has a conversion.
     public ItemDrop.ItemData FindCookableItem(Inventory inventory) =>
-        m_conversion.Select(conversion => inventory.GetItem(conversion.m_from)).FirstOrDefault(item => item != null);
+        inventory.m_inventory.Find(item => GetItemConversion(item.m_name) != null);
 
     public string GetContentName() => m_content;
 

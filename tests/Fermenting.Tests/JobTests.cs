@@ -103,19 +103,26 @@ public class JobTests
     [Fact]
     public void Add_TakesOneItemFermentsAndRaisesSkillOnce()
     {
-        Player player = NewPlayer(10, items: 2);
+        Player player = NewPlayer(10, items: 3);
         Fermenter fermenter = NewFermenter();
         fermenter.Interact(player, false, false);
-        Assert.Equal(1, player.GetInventory().GetItem("Base").m_stack);
+        Assert.Equal(2, player.GetInventory().GetItem("Base").m_stack);
         Assert.Equal(Fermenter.Status.Fermenting, fermenter.GetStatus());
         Assert.Equal(1f, FermentingSkill(player).m_accumulator);
+        // Owned by another peer: the add goes there, and here the fermenter stays empty for now.
+        Fermenter remote = NewFermenter();
+        remote.m_nview.Register<string>("AddItem", (_, _) => { });
+        remote.Interact(player, false, false);
+        Assert.Equal(1, player.GetInventory().GetItem("Base")?.m_stack);
     }
 
     [Fact]
     public void Add_RefusesWithoutItemWhenExposedAndOnHold()
     {
         Fermenter fermenter = NewFermenter();
-        Assert.Contains("[Center] $msg_noprocessableitems", Output(() => fermenter.Interact(NewPlayer(10, items: 0), false, false)));
+        Player stranger = NewPlayer(10, items: 0);
+        stranger.GetInventory().m_inventory.Add(new ItemDrop.ItemData { m_name = "Stone" }); // nothing to ferment
+        Assert.Contains("[Center] $msg_noprocessableitems", Output(() => fermenter.Interact(stranger, false, false)));
         Player player = NewPlayer(10);
         fermenter.m_exposed = true;
         Assert.Contains("[Center] $piece_fermenter_exposed", Output(() => fermenter.Interact(player, false, false)));

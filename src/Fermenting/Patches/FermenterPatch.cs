@@ -39,7 +39,7 @@ public class FermenterPatch
 
         int productOutput = Plugin._productOutput.Value;
 
-        if(fermentingSkill != null && fermentingSkill.m_level >= 0){
+        if(__result != null && fermentingSkill != null && fermentingSkill.m_level >= 0){
             __result.m_producedItems = Mathf.FloorToInt(productOutput + ((productOutput * fermentingSkill.m_level) / 100f));
         }
     }
@@ -126,7 +126,8 @@ public class FermenterPatch
                     // Sent to the user's own net view. The handler registered in Player.Awake
                     // raises the skill by this factor.
                     user.m_nview.InvokeRPC("Fermenting IncreaseSkill", 1);
-                    return true;
+                    // Returning false keeps the original Interact from adding a second item.
+                    return false;
                 case Fermenter.Status.Ready:
                     // Both taps and adds grant one skill raise. Returning false keeps the original
                     // Interact from tapping again.
@@ -138,7 +139,8 @@ public class FermenterPatch
             return false;
         }
 
-        static void Prefix(Fermenter __instance)
+        [HarmonyPrefix]
+        static void SkillLevel_Prefix(Fermenter __instance)
         {
             if (__instance.m_nview.IsValid())
             {
