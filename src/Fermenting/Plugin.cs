@@ -59,9 +59,9 @@ namespace Fermenting
         private void ConfigWatcher()
         {
             FileSystemWatcher fileSystemWatcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath, configFileName);
-            fileSystemWatcher.Changed += new FileSystemEventHandler(OnConfigChanged);
-            fileSystemWatcher.Created += new FileSystemEventHandler(OnConfigChanged);
-            fileSystemWatcher.Renamed += new RenamedEventHandler(OnConfigChanged);
+            fileSystemWatcher.Changed += OnConfigChanged;
+            fileSystemWatcher.Created += OnConfigChanged;
+            fileSystemWatcher.Renamed += OnConfigChanged;
             fileSystemWatcher.IncludeSubdirectories = true;
             // Events are marshalled onto BepInEx's synchronizing object, so Config.Reload and the
             // SettingChanged handlers it triggers run on the main thread rather than the watcher's
@@ -74,7 +74,7 @@ namespace Fermenting
         {
             // The watcher also fires for deletes during editor saves and renames; reloading while
             // the file is absent would fail, so the event is ignored until the file exists again.
-            if (!File.Exists(configFileFullPath)) { return; };
+            if (!File.Exists(configFileFullPath)) { return; }
 
             try
             {
@@ -124,10 +124,9 @@ namespace Fermenting
 
             _displayExpGained = config("3- Skill Exp", "Display Exp Gained", Toggle.On, new ConfigDescription("Enable/Disables exp gain notification."));
 
-            Assembly executingAssembly = Assembly.GetExecutingAssembly();
             // Patching runs after every entry is bound, so patches never read a config field that
             // is still null.
-            _harmony.PatchAll(executingAssembly);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
             ConfigWatcher();
         }

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -68,7 +67,7 @@ public class FermenterPatch
                 ci.operand = _methodInfo;
             }
 
-            return code.AsEnumerable();
+            return code;
         }
 
         /// <summary>
@@ -117,7 +116,7 @@ public class FermenterPatch
                     }
 
                     ItemDrop.ItemData itemData = __instance.FindCookableItem(user.GetInventory());
-                    if (itemData == (ItemDrop.ItemData)null)
+                    if (itemData == null)
                     {
                         user.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$msg_noprocessableitems"));
                         return false;
@@ -131,7 +130,7 @@ public class FermenterPatch
                 case Fermenter.Status.Ready:
                     // Both taps and adds grant one skill raise. Returning false keeps the original
                     // Interact from tapping again.
-                    __instance.m_nview.InvokeRPC("Tap", Array.Empty<object>());
+                    __instance.m_nview.InvokeRPC("Tap");
                     user.m_nview.InvokeRPC("Fermenting IncreaseSkill", 1);
                     return false;
             }

@@ -21,7 +21,7 @@ namespace Fermenting.Patches
             if (!Plugin._displayExpGained.Value.Equals(Toggle.On))
                 return;
 
-            Dictionary<Skills.SkillType, Skills.Skill> playerSkills = ((Character)__instance.m_player).GetSkills().m_skillData;
+            Dictionary<Skills.SkillType, Skills.Skill> playerSkills = __instance.m_player.GetSkills().m_skillData;
             playerSkills.TryGetValue((Skills.SkillType)Mathf.Abs(nameof(Fermenting).GetStableHashCode()), out Skills.Skill fermentingSkill);
 
             // Limits the message to the Fermenting skill. If the player lacks it, the
@@ -32,15 +32,14 @@ namespace Fermenting.Patches
                 // skill raise has already happened.
                 try
                 {
-                    var m_level = fermentingSkill.m_level;
                     // Stops the message once level 100 is reached.
-                    if (m_level < 100)
+                    if (fermentingSkill.m_level < 100)
                     {
                         // Progress percent is the accumulator over one percent of the requirement.
                         // 30 of 120 gives 25.
                         var h = (fermentingSkill.m_accumulator / (fermentingSkill.GetNextLevelRequirement() / 100));
 
-                        ((Character)__instance.m_player).Message(MessageHud.MessageType.TopLeft, string.Format(
+                        __instance.m_player.Message(MessageHud.MessageType.TopLeft, string.Format(
                             "Level {0} {1} [{2}/{3}] ({4}%)",
                             Helper.tFloat(fermentingSkill.m_level), nameof(Fermenting),
                             Helper.tFloat(fermentingSkill.m_accumulator, 2),
