@@ -36,7 +36,7 @@ namespace Fermenting
         public static ConfigEntry<float> _productionSpeed;
         public static ConfigEntry<int> _productOutput;
         private static ConfigEntry<float> _expGainFactor;
-        public static ConfigEntry<int> _displayProuctionTimeLevel;
+        public static ConfigEntry<int> _displayProductionTimeLevel;
         public static ConfigEntry<Toggle> _displayExpGained;
         private static ConfigEntry<int> _expLoss;
 
@@ -109,7 +109,7 @@ namespace Fermenting
 
             _productOutput = config("2- General", "Product Output", 6, new ConfigDescription("Additional product amount at skill level 100.", new AcceptableValueRange<int>(1, 20)));
 
-            _displayProuctionTimeLevel = config("2- General", "Display Duration Level", 5, new ConfigDescription("Required skill level to display the production speed of fermenters.", new AcceptableValueRange<int>(0, 100), new ConfigurationManagerAttributes { ShowRangeAsPercent = false }));
+            _displayProductionTimeLevel = config("2- General", "Display Duration Level", 5, new ConfigDescription("Required skill level to display the production speed of fermenters.", new AcceptableValueRange<int>(0, 100), new ConfigurationManagerAttributes { ShowRangeAsPercent = false }));
 
             // 3 Skill Exp
             _expGainFactor = config("3- Skill Exp", "Exp Gain Factor", 1f, new ConfigDescription("Exp gain factor for Fermenting skill.", new AcceptableValueRange<float>(0.1f, 5f)));

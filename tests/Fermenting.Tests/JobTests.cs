@@ -170,7 +170,7 @@ public class JobTests
     [Fact]
     public void HoverText_ShowsEachStatus()
     {
-        Plugin._displayProuctionTimeLevel.Value = 5;
+        Plugin._displayProductionTimeLevel.Value = 5;
         Player player = NewPlayer(4);
         Fermenter fermenter = NewFermenter();
         Assert.Equal("$piece_fermenter\n( $piece_container_empty )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_fermenter_add", fermenter.GetHoverText());

@@ -196,9 +196,9 @@ public class FermenterPatch
                         // The setting is a level from 1 to 100 and is compared against the skill
                         // factor. For example, 30 shows the time once the factor reaches 0.3. A
                         // setting of zero or less never shows it.
-                        if(Plugin._displayProuctionTimeLevel.Value > 0 &&
+                        if(Plugin._displayProductionTimeLevel.Value > 0 &&
                             Player.m_localPlayer.GetSkillFactor("Fermenting") 
-                            >= (Plugin._displayProuctionTimeLevel.Value / 100f))
+                            >= (Plugin._displayProductionTimeLevel.Value / 100f))
                     {
                             __result = Localization.instance.Localize(__instance.m_name + " <color=orange>" + TimeLeft(__instance) +
                                 "</color>" +
@@ -212,9 +212,9 @@ public class FermenterPatch
 
                 case Fermenter.Status.Ready:
                     {
-                        string contentName2 = __instance.GetContentName();
+                        string contentName = __instance.GetContentName();
                         __result =
-                            Localization.instance.Localize(__instance.m_name + "\n( " + contentName2 + ", $piece_fermenter_ready )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_fermenter_tap");
+                            Localization.instance.Localize(__instance.m_name + "\n( " + contentName + ", $piece_fermenter_ready )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_fermenter_tap");
                         return false;
                     }
 
@@ -230,11 +230,11 @@ public class FermenterPatch
         /// </summary>
         static string TimeLeft(Fermenter fermenter)
         {
-            double timeElapsed = fermenter.m_fermentationDuration - fermenter.GetFermentationTime();
+            double timeLeft = fermenter.m_fermentationDuration - fermenter.GetFermentationTime();
 
-            float _hours = Mathf.FloorToInt((int)timeElapsed / 60);
-            float _mins = Mathf.FloorToInt((int)timeElapsed % 60);
-            return string.Format("({0:00}:{1:00})", _hours, _mins);
+            float minutes = Mathf.FloorToInt((int)timeLeft / 60);
+            float seconds = Mathf.FloorToInt((int)timeLeft % 60);
+            return string.Format("({0:00}:{1:00})", minutes, seconds);
         }
     }
 }

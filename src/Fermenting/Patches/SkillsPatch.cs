@@ -37,14 +37,14 @@ namespace Fermenting.Patches
                     {
                         // Progress percent is the accumulator over one percent of the requirement.
                         // 30 of 120 gives 25.
-                        var h = (fermentingSkill.m_accumulator / (fermentingSkill.GetNextLevelRequirement() / 100));
+                        var progressPercent = (fermentingSkill.m_accumulator / (fermentingSkill.GetNextLevelRequirement() / 100));
 
                         __instance.m_player.Message(MessageHud.MessageType.TopLeft, string.Format(
                             "Level {0} {1} [{2}/{3}] ({4}%)",
-                            Helper.tFloat(fermentingSkill.m_level), nameof(Fermenting),
-                            Helper.tFloat(fermentingSkill.m_accumulator, 2),
-                            Helper.tFloat(fermentingSkill.GetNextLevelRequirement(), 2),
-                            Helper.tFloat(h, 2)
+                            Helper.TruncateFloat(fermentingSkill.m_level), nameof(Fermenting),
+                            Helper.TruncateFloat(fermentingSkill.m_accumulator, 2),
+                            Helper.TruncateFloat(fermentingSkill.GetNextLevelRequirement(), 2),
+                            Helper.TruncateFloat(progressPercent, 2)
                         ), 0, fermentingSkill.m_info.m_icon);
                     }
                 }
